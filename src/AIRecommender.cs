@@ -5,7 +5,6 @@ using Kingdee.BOS.FullTextSearch.Model;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.VerificationHelper;
 using System.Collections.Generic;
 
 namespace Kingdee.BOS.FullTextSearch.Core

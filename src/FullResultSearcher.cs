@@ -17,7 +17,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.ProductModel;
-using Kingdee.BOS.VerificationHelper;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.FullTextSearch.Core

@@ -13,7 +13,6 @@ using Kingdee.BOS.Log;
 using Kingdee.BOS.ProductModel;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.BOS.VerificationHelper;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.FullTextSearch.Core

@@ -1,4 +1,3 @@
-using Kingdee.BOS.FullTextSearch.Common.Interface;
 using Kingdee.BOS.FullTextSearch.Common.Utils;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.ServiceHelper;

@@ -1,15 +1,11 @@
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.BOS.FullTextSearch.Common.Model;
-using Kingdee.BOS.FullTextSearch.Common.Util;
 using Kingdee.BOS.FullTextSearch.Model;
-using Kingdee.BOS.FullTextSearch.Model.Result;
 using Kingdee.BOS.FullTextSearch.ServiceHelper;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.VerificationHelper;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

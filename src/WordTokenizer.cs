@@ -1,4 +1,3 @@
-using Kingdee.BOS.Search.WordSplitter;
 
 namespace Kingdee.BOS.FullTextSearch.Core
 {
