@@ -11,7 +11,11 @@ namespace Kingdee.BOS.JSON
     {
         public static JSONObject Parse(string json)
         {
-            return (JSONObject)FromToken(JToken.Parse(json));
+            // Dates stay the text they were sent as.
+            using (var reader = new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None })
+            {
+                return (JSONObject)FromToken(JToken.ReadFrom(reader));
+            }
         }
 
         /// <summary>Objects become JSONObject, arrays JSONArray, values their plain .NET value.</summary>
