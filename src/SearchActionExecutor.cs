@@ -337,13 +337,15 @@ namespace Kingdee.BOS.FullTextSearch.Core
         private string BuildFilter(FormMetadata formMeta, IList<Filter> filters)
         {
             string result = "";
+            // Each filter's clause is written to result and moved to clauses at the next turn, so
+            // " AND " only joins clauses that were written.
+            var clauses = new List<string>();
             for (var i = 0; i < filters.Count; i++)
             {
-                // The AND separator is added before a filter is checked, so a skipped filter still
-                // leaves its separator in the string.
-                if (i != 0)
+                if (result.Length != 0)
                 {
-                    result += " AND ";
+                    clauses.Add(result);
+                    result = "";
                 }
                 var filter = filters[i];
                 var fieldIndex = filter.Field;
@@ -359,17 +361,17 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         fieldIndex = billNoField.Key;
                     }
                 }
-                Field field = formMeta.BusinessInfo.GetField(filter.Field);
+                Field field = formMeta.BusinessInfo.GetField(fieldIndex);
                 // A dotted key such as "FSupplierId.FName" is looked up by its first part; the
                 // full key is still used in the filter text.
-                var fields = filter.Field.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                var fields = (fieldIndex ?? "").Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length == 2)
                 {
                     field = formMeta.BusinessInfo.GetField(fields[0]);
                 }
                 else
                 {
-                    field = formMeta.BusinessInfo.GetField(filter.Field);
+                    field = formMeta.BusinessInfo.GetField(fieldIndex);
                 }
                 if (field == null || !IsFieldName(fieldIndex))
                 {
@@ -439,7 +441,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         break;
                 }
             }
-            return result;
+            if (result.Length != 0)
+            {
+                clauses.Add(result);
+            }
+            return string.Join(" AND ", clauses);
         }
 
         private DateTime ToSystemDate(DateTime datetime)

@@ -24,16 +24,19 @@ namespace Kingdee.BOS.FullTextSearch.Core
         public static string BuildFilter(FormMetadata formMeta, IList<Filter> filters)
         {
             string filter = string.Empty;
+            // Each filter's clause is written to filter and moved to clauses at the next turn, so
+            // " AND " only joins clauses that were written.
+            List<string> clauses = new List<string>();
             for (int i = 0; i < filters.Count; i++)
             {
-                if (i != 0)
+                if (filter.Length != 0)
                 {
-                    filter += " AND ";
+                    clauses.Add(filter);
+                    filter = string.Empty;
                 }
                 Filter item = filters[i];
                 string fieldKey = item.Field;
                 // "name" and "billno" are aliases for the form's name field and bill number field.
-                // The field lookup below still uses the raw item.Field.
                 if (StringUtils.EqualsIgnoreCase(item.Field, "name"))
                 {
                     fieldKey = formMeta.BusinessInfo.GetForm().NameFieldKey;
@@ -47,16 +50,16 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     }
                 }
 
-                Field field = formMeta.BusinessInfo.GetField(item.Field);
+                Field field = formMeta.BusinessInfo.GetField(fieldKey);
                 // For a dotted key such as "F1.FNumber", only the part before the dot is looked
                 // up, which finds the base data field, while fieldKey keeps the full path.
-                string[] fields = item.Field.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] fields = (fieldKey ?? string.Empty).Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length == 2)
                 {
                     field = formMeta.BusinessInfo.GetField(fields[0]);
                 }
                 else{
-                    field = formMeta.BusinessInfo.GetField(item.Field);
+                    field = formMeta.BusinessInfo.GetField(fieldKey);
                 }
                 if (null != field)
                 {
@@ -129,7 +132,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     }
                 }
             }
-            return filter;
+            if (filter.Length != 0)
+            {
+                clauses.Add(filter);
+            }
+            return string.Join(" AND ", clauses);
         }
 
         private static readonly string[] ComparisonOperators = { "=", "<>", "!=", ">", ">=", "<", "<=" };

@@ -99,10 +99,9 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 StringBuilder parameters = new StringBuilder("");
                 foreach (KeyValuePair<string, string> parameter in queryParams)
                 {
-                    // Values are appended without URL encoding, so '&', '=', '#' or spaces in the
-                    // search text change the query. Null values become "key=" with nothing after
-                    // it.
-                    parameters.Append("&" + parameter.Key + "=" + parameter.Value);
+                    // Values are URL-encoded, so '&', '=', '#' or '+' in the search text stay part
+                    // of it. Null values become "key=" with nothing after it.
+                    parameters.Append("&" + parameter.Key + "=" + Uri.EscapeDataString(parameter.Value ?? ""));
                 }
 
                 urlStr = urlStr + "?" + parameters.ToString().TrimStart('&');

@@ -22,5 +22,30 @@ namespace Tests
             Assert.Equal(" FCustId.FName LIKE '%华为%'  AND  FDocumentStatus in ('A','C')  AND  FAmount BETWEEN 100 AND 5000.5  AND  FDate>={ts'2024-03-05 00:00:00'} AND FDate<{ts'2024-03-06 00:00:00'} ",
                 SearchHelper.BuildFilter(SaleOrder, filters));
         }
+        [Fact]
+        public void BuildFilter_MapsAliasesAndJoinsOnlyWrittenClauses()
+        {
+            var filters = new List<Filter>
+            {
+                new Filter("FNoSuchField", "=", new[] { "x" }),
+                new Filter("billno", "=", new[] { "SO-0001" }),
+                new Filter("FAmount", "drop table", new[] { "1" }),
+                new Filter("FAmount", "between", new[] { "1" }),
+                new Filter("FDate", ">", new[] { "not a date" }),
+            };
+            Assert.Equal(" FBillNo = 'SO-0001'", SearchHelper.BuildFilter(SaleOrder, filters));
+            var customer = Kingdee.BOS.ServiceHelper.FormMetaDataCache.GetCachedFormMetaData(Host.NewContext(), "BD_Customer");
+            Assert.Equal(" FName LIKE '%华为%' ", SearchHelper.BuildFilter(customer, new[] { new Filter("name", "like", new[] { "华为" }) }));
+        }
+
+        [Fact]
+        public void ShowAiSearchList_OpensTheListFilteredOnTheBillNumber()
+        {
+            var view = Host.NewView();
+            SearchActionExecutor.Execute(view, SearchActionEnum.ShowAiSearchList,
+                "{\"methodParam\":[\"SAL_SaleOrder\",\"SO-0001\",[{\"Field\":\"FNoSuchField\",\"Cp\":\"=\",\"Value\":[\"x\"]},{\"Field\":\"billno\",\"Cp\":\"=\",\"Value\":[\"SO-0001\"]}]]}");
+            var list = Assert.IsType<Kingdee.BOS.Core.List.ListShowParameter>(Assert.Single(view.ShownForms));
+            Assert.Equal(" FBillNo = 'SO-0001'", list.ListFilterParameter.Filter);
+        }
     }
 }

@@ -48,5 +48,11 @@ namespace Tests
             Assert.Equal(("FCustId.FName", "like", "华为"), (filter.Field, filter.Cp, filter.Value.Single()));
             Assert.Null(new NLUInvoker().RouteAndParseFilter(view.Context, "All", types, "今天天气如何"));
         }
+        [Fact]
+        public void SearchKnowledge_SendsTheTextEncoded()
+        {
+            var found = HelpSearcher.SearchKnowledge(Host.NewView(), "A+B", 10);
+            Assert.Equal("凭证录入入门课程", Assert.Single(found)["title"]);
+        }
     }
 }
