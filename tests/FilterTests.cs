@@ -47,5 +47,19 @@ namespace Tests
             var list = Assert.IsType<Kingdee.BOS.Core.List.ListShowParameter>(Assert.Single(view.ShownForms));
             Assert.Equal(" FBillNo = 'SO-0001'", list.ListFilterParameter.Filter);
         }
+        [Theory]
+        [InlineData("FBillNo", "leftlike", "O'B", " FBillNo LIKE 'O''B%' ")]
+        [InlineData("FBillNo", "rightlike", "01", " FBillNo LIKE '%01' ")]
+        [InlineData("FNote", "is not null", "", " FNote is not null ")]
+        [InlineData("FAmount", "not in", "1.5,x", " FAmount not in (1.5,'x') ")]
+        [InlineData("FAmount", "<>", "1e3", " FAmount <> 1e3")]
+        [InlineData("FDate", ">", "2024-03-05 10:30", " FDate > {ts'2024-03-05 10:30:00'}")]
+        [InlineData("FCustId", "=", "1001", " FCustId = '1001'")]
+        [InlineData("FCustId.FName'--", "=", "x", "")]
+        [InlineData("FBillNo", "; drop", "x", "")]
+        public void BuildFilter_WritesEachOperatorQuotedByFieldType(string field, string cp, string values, string expected)
+        {
+            Assert.Equal(expected, SearchHelper.BuildFilter(SaleOrder, new[] { new Filter(field, cp, values.Split(',')) }));
+        }
     }
 }

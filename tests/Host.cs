@@ -1,5 +1,7 @@
 using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.FullTextSearch.Core;
+using Kingdee.BOS.FullTextSearch.Model;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -34,6 +36,22 @@ namespace Tests
         public static DynamicFormView NewView()
         {
             return new DynamicFormView(NewContext(), "page" + Guid.NewGuid().ToString("N"));
+        }
+        public static List<SearchResponse> Execute(IDynamicFormView view, SearchActionEnum action, string eventArgs)
+        {
+            return (List<SearchResponse>)SearchActionExecutor.Execute(view, action, eventArgs);
+        }
+
+        /// <summary>Runs the polled action, as the client does when it is fired, until it answers.</summary>
+        public static List<SearchResponse> Poll(DynamicFormView view, SearchActionEnum action)
+        {
+            for (var i = 0; i < 40; i++)
+            {
+                Thread.Sleep(50);
+                var responses = Execute(view, action, "{}");
+                if (responses.Count > 0) return responses;
+            }
+            return null;
         }
     }
 }
