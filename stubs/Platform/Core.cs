@@ -14,7 +14,6 @@ namespace Kingdee.BOS
     public class OrganizationInfo
     {
         public long ID { get; set; }
-        public string Name { get; set; }
     }
 
     public class KDTimeZone
@@ -48,11 +47,8 @@ namespace Kingdee.BOS
 
     public class KDException : Exception
     {
-        public string Code { get; }
-
         public KDException(string code, string message) : base(message)
         {
-            this.Code = code;
         }
     }
 

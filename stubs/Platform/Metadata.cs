@@ -30,9 +30,7 @@ namespace Kingdee.BOS.Core.Metadata
 
     public enum OperationStatus
     {
-        ADDNEW,
-        EDIT,
-        VIEW
+        EDIT
     }
 
     public enum FormOperationEnum
@@ -43,9 +41,7 @@ namespace Kingdee.BOS.Core.Metadata
 
     public enum EnumPkFieldType
     {
-        Int32,
         Int64,
-        String,
         Guid
     }
 

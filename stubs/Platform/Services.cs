@@ -21,18 +21,15 @@ namespace Kingdee.BOS.Core.Permission
 
     public enum FieldInv
     {
-        Read,
-        Write
+        Read
     }
 
     public class BusinessObject
     {
         public BusinessObject(long orgId)
         {
-            this.OrgId = orgId;
         }
 
-        public long OrgId { get; }
         public string Id { get; set; }
         public string pkId { get; set; }
         public long UserId { get; set; }
@@ -56,8 +53,7 @@ namespace Kingdee.BOS.Core.Validation
 {
     public enum Enum_TimingPoint
     {
-        Init,
-        BeforeSave
+        Init
     }
 
     public class ValidationResult

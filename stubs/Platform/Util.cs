@@ -155,21 +155,17 @@ namespace Kingdee.BOS.KDThread
 {
     public class AsynResult
     {
-        public bool Success { get; set; }
-        public Exception Exception { get; set; }
     }
 
     public static class MainWorker
     {
-        /// <summary>Runs the task on the thread pool, then the callback with its outcome.</summary>
+        /// <summary>Runs the task on the thread pool, then the callback.</summary>
         public static void QuequeTask(Context ctx, Action task, Action<AsynResult> callback)
         {
             Task.Run(() =>
             {
-                var result = new AsynResult { Success = true };
                 try { task(); }
-                catch (Exception e) { result = new AsynResult { Exception = e }; }
-                callback(result);
+                finally { callback(new AsynResult()); }
             });
         }
     }
