@@ -399,12 +399,24 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     case "not in":
                         // Each value is formatted according to the field type, so numbers stay
                         // unquoted and text is quoted and escaped.
+                        // A value that is no date skips a datetime filter, as GetFieldValue
+                        // would throw on it.
+                        if (field.FieldType == SqlDatetime && filter.Value.Any(a => !DateTime.TryParse(a, out _)))
+                        {
+                            continue;
+                        }
                         var realValue = string.Join(",", filter.Value.Select(a => GetFieldValue(field, a)).ToArray());
                         result += string.Format(" {0} {1} ({2}) ", fieldIndex, filter.Cp, realValue);
                         break;
                     case "between":
                         // between needs exactly two values; any other count adds nothing.
                         if (filter.Value.Count != 2)
+                        {
+                            continue;
+                        }
+                        // A value that is no date skips a datetime filter, as GetFieldValue
+                        // would throw on it.
+                        if (field.FieldType == SqlDatetime && filter.Value.Any(a => !DateTime.TryParse(a, out _)))
                         {
                             continue;
                         }
@@ -511,7 +523,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     value = ToNumericSqlValue(value);
                     break;
                 // Only SqlDatetime is turned into a timestamp literal here; DateTime.Parse throws
-                // on an unparsable value.
+                // on an unparsable value, which each caller checks beforehand.
                 case SqlDatetime:
                     flag = false;
                     value = GetKSQlFormat(DateTime.Parse(value));

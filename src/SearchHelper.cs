@@ -91,11 +91,23 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         case "not in":
                             // Each value is quoted or left bare by field type, for example
                             // ('A','B') or (1,2).
+                            // A value that is no date skips a datetime filter, as GetFieldValue
+                            // would throw on it.
+                            if (field.FieldType == (int)SqlStorageType.SqlDatetime && item.Value.Any(a => !DateTime.TryParse(a, out _)))
+                            {
+                                continue;
+                            }
                             string dValue = string.Join(",", item.Value.Select(a => GetFieldValue(field, a)).ToArray());
                             filter += string.Format(" {0} {1} ({2}) ", fieldKey, item.Cp, dValue);
                             break;
                         case "between":
                             if (item.Value.Count != 2)
+                            {
+                                continue;
+                            }
+                            // A value that is no date skips a datetime filter, as GetFieldValue
+                            // would throw on it.
+                            if (field.FieldType == (int)SqlStorageType.SqlDatetime && item.Value.Any(a => !DateTime.TryParse(a, out _)))
                             {
                                 continue;
                             }
@@ -187,8 +199,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             else if (fieldType == SqlStorageType.SqlDatetime)
             {
                 add = false;
-                // Throws if the text is not a date; only the default branch checks the value
-                // beforehand.
+                // Throws if the text is not a date; each caller checks the value beforehand.
                 value = GetKSQlFormat(DateTime.Parse(value));
             }
             if (add)

@@ -32,6 +32,8 @@ namespace Tests
                 new Filter("FAmount", "drop table", new[] { "1" }),
                 new Filter("FAmount", "between", new[] { "1" }),
                 new Filter("FDate", ">", new[] { "not a date" }),
+                new Filter("FDate", "in", new[] { "2024-03-05", "not a date" }),
+                new Filter("FDate", "between", new[] { "not a date", "2024-03-05" }),
             };
             Assert.Equal(" FBillNo = 'SO-0001'", SearchHelper.BuildFilter(SaleOrder, filters));
             var customer = Kingdee.BOS.ServiceHelper.FormMetaDataCache.GetCachedFormMetaData(Host.NewContext(), "BD_Customer");
@@ -43,7 +45,7 @@ namespace Tests
         {
             var view = Host.NewView();
             SearchActionExecutor.Execute(view, SearchActionEnum.ShowAiSearchList,
-                "{\"methodParam\":[\"SAL_SaleOrder\",\"SO-0001\",[{\"Field\":\"FNoSuchField\",\"Cp\":\"=\",\"Value\":[\"x\"]},{\"Field\":\"billno\",\"Cp\":\"=\",\"Value\":[\"SO-0001\"]}]]}");
+                "{\"methodParam\":[\"SAL_SaleOrder\",\"SO-0001\",[{\"Field\":\"FNoSuchField\",\"Cp\":\"=\",\"Value\":[\"x\"]},{\"Field\":\"FDate\",\"Cp\":\"in\",\"Value\":[\"x\"]},{\"Field\":\"FDate\",\"Cp\":\"between\",\"Value\":[\"x\",\"2024-03-05\"]},{\"Field\":\"billno\",\"Cp\":\"=\",\"Value\":[\"SO-0001\"]}]]}");
             var list = Assert.IsType<Kingdee.BOS.Core.List.ListShowParameter>(Assert.Single(view.ShownForms));
             Assert.Equal(" FBillNo = 'SO-0001'", list.ListFilterParameter.Filter);
         }
