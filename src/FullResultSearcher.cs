@@ -37,7 +37,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             // 起用语义搜索的前提是：搜索类型指定了单据类型，
             // 且启用了语义搜索模式，但是还未解析
-            if (searchRequest.SemanticSearch == null)
+            if (searchRequest.SemanticSearch != true)
             {
                 return;
             }

@@ -67,6 +67,9 @@ namespace Tests
             Assert.Equal(new[] { "CorrectResult", "Main" }, responses.Select(r => r.Key));
             var items = ((List<object>)responses[1].Data).Cast<SearchResultItem>().ToList();
             Assert.Equal(new[] { "BillForm:2", "SemanticSearch:0" }, items.Select(i => i.Type + ":" + i.Count));
+            // A request that turns semantic search off keeps its own type, whatever type the session last searched.
+            var all = Host.Execute(view, SearchActionEnum.nlpSearch, "{\"Text\":\"华为\",\"Type\":\"All\",\"SemanticSearch\":false}");
+            Assert.Equal(new[] { "客户" }, ((List<object>)all[1].Data).Cast<SearchResultItem>().Select(i => i.Name));
             var listAction = (SearchAction)((object[])items[0].Action).Single();
             Assert.Equal("ShowBillFormListInContainer", listAction.Key);
             Assert.Equal(new object[] { "portal_so_sal_saleorder", "sal_saleorder", new object[] { "100001", "100002" } }, (JSONArray)((JSONObject)listAction.Args)["methodParam"]);
