@@ -308,6 +308,8 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             FastResultSearcher.BillFormSearchParam billFormSearchParam = new FastResultSearcher.BillFormSearchParam();
             billFormSearchParam.SubTitleField = new FastResultSearcher.Value(string.Empty, null);
+            billFormSearchParam.ThumbnailTitleField = new FastResultSearcher.Value(string.Empty, null);
+            billFormSearchParam.SummaryTitleField = new FastResultSearcher.Value(string.Empty, null);
             string text = string.Empty;
             List<string> list = new List<string>();
             List<string> list2 = new List<string>();
@@ -353,7 +355,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 }
                 // Element type 400 is treated as base data: its name field supplies both titles.
                 // Any other form falls back to the bill number field, and when that is absent both
-                // titles stay null.
+                // titles stay empty.
                 bool flag6 = cachedFormMetaData.BusinessInfo.GetForm().ElementType == 400;
                 if (flag6)
                 {
@@ -648,6 +650,12 @@ namespace Kingdee.BOS.FullTextSearch.Core
                                 List<Entry<string, string>> list4 = new List<Entry<string, string>>(summaryFields.Count);
                                 for (int j = 0; j < summaryFields.Count; j++)
                                 {
+                                    // A summary field the user may not read was not loaded, so it
+                                    // gets no line.
+                                    if (!dbFields.Contains(summaryFields[j]))
+                                    {
+                                        continue;
+                                    }
                                     string value = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, summaryFields[j]);
                                     list4.Add(new Entry<string, string>(summaryFieldNames[j], value));
                                 }

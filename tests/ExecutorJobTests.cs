@@ -27,11 +27,11 @@ namespace Tests
             Assert.Equal("GetAIESResult", Assert.Single(view.ClientEvents).EventName);
             var result = Assert.Single(Host.Poll(view, SearchActionEnum.GetAIESResult));
             Assert.Equal("AIESResult", result.Key);
-            // SO-0003 belongs to an organisation the user is not in; the amount is a field the user may not read.
+            // SO-0003 belongs to an organisation the user is not in; the amount is a field the user may not read, so it has no line.
             var thumbnail = Assert.Single((List<SearchThumbnail>)result.Data);
             Assert.Equal(("SO-0001", "华为技术", "../images/nlp/sal_saleorder.png"), (thumbnail.Title, thumbnail.SubTitle, thumbnail.Icon));
             var summary = (SearchBillFormSummary)thumbnail.Summary;
-            Assert.Equal(new[] { "客户=华为技术", "单据状态=已审核", "日期=2024-03-05", "金额=" }, summary.Fields.Select(f => f.Key + "=" + f.Value));
+            Assert.Equal(new[] { "客户=华为技术", "单据状态=已审核", "日期=2024-03-05" }, summary.Fields.Select(f => f.Key + "=" + f.Value));
             Assert.Equal(("OpenBill", "打开单据"), (thumbnail.Action.Key, thumbnail.Action.Caption));
             Assert.Equal(new object[] { "sal_saleorder", "100001" }, (JSONArray)((JSONObject)thumbnail.Action.Args)["methodParam"]);
         }
