@@ -63,10 +63,12 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         // The full-text document search runs on a worker thread, so this method
                         // returns without waiting for it. The client event fired below asks for
                         // SESSION_BILLFORMRESULT afterwards. The worker always writes an empty
-                        // list on null or on any exception, so a later read never finds a stale or
-                        // missing value from this search.
+                        // list on null or on any exception, so a later read never finds a missing
+                        // value from this search. It writes only while SESSION_FASTRESULT still
+                        // holds this search's list, so a later search never reads its result.
                         MainWorker.QuequeTask(view.Context, delegate()
                         {
+                            object current;
                             try
                             {
                                 // num is captured by the closure. It is read when the task runs,
@@ -78,11 +80,17 @@ namespace Kingdee.BOS.FullTextSearch.Core
                                 {
                                     fastFormResult = new List<SearchThumbnail>();
                                 }
-                                view.Session["SESSION_BILLFORMRESULT"] = fastFormResult;
+                                if (view.Session.TryGetValue("SESSION_FASTRESULT", out current) && current == list)
+                                {
+                                    view.Session["SESSION_BILLFORMRESULT"] = fastFormResult;
+                                }
                             }
                             catch
                             {
-                                view.Session["SESSION_BILLFORMRESULT"] = new List<SearchThumbnail>();
+                                if (view.Session.TryGetValue("SESSION_FASTRESULT", out current) && current == list)
+                                {
+                                    view.Session["SESSION_BILLFORMRESULT"] = new List<SearchThumbnail>();
+                                }
                             }
                         }, delegate(AsynResult callback)
                         {

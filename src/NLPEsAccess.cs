@@ -108,7 +108,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 throw new KDException("NLPEsAccess", "Search Fields Can't be Empty");
             }
 
-            WebClient wc = new WebClient();
+            using WebClient wc = new WebClient();
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
             wc.Encoding = Encoding.UTF8;
             String queryString = BuildQueryString(entityTypeId, keyword, searchFields, from, size);

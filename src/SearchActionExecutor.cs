@@ -210,10 +210,14 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         public List<SearchResponse> aiRec(string args)
         {
-            // Reset before the task is queued, so a poll never sees the previous query's result.
+            // Reset before the task is queued, and only the task of the latest query writes its
+            // result, so a poll never sees the previous query's result.
+            var task = new object();
+            this.View.Session["SESSION_AITASK"] = task;
             this.View.Session["SESSION_AIRESULT"] = null;
             this.View.Session["SESSION_CHECKAICOUNT"] = 0;
             MainWorker.QuequeTask(this.View.Context, () => {
+                object current;
                 try
                 {
                     var responses = new List<SearchResponse>();
@@ -222,11 +226,17 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     this.checkText(text);
                     text = text.Trim();
                     responses.Add(new AIRecommender().Search(request.Type, text, new SearchTypeManager().GetSearchType(this.View), this.View));
-                    this.View.Session["SESSION_AIRESULT"] = responses;
+                    if (this.View.Session.TryGetValue("SESSION_AITASK", out current) && current == task)
+                    {
+                        this.View.Session["SESSION_AIRESULT"] = responses;
+                    }
                 }
                 catch
                 {
-                    this.View.Session["SESSION_AIRESULT"] = new List<SearchResponse>();
+                    if (this.View.Session.TryGetValue("SESSION_AITASK", out current) && current == task)
+                    {
+                        this.View.Session["SESSION_AIRESULT"] = new List<SearchResponse>();
+                    }
                 }
             }, (AsynResult callback) => { });
             ViewUtils.FireClientCustomEvents(this.View, "FNLPSEARCHRESULTPANEL", "GetAIResult", 1000, new JSONObject());

@@ -35,6 +35,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             
             SearchParams searchParams = new SearchParams();
             searchParams.Type = type;
+            searchParams.Domain = domain;
             searchParams.Module = module;
             searchParams.Bizentity = bizentity;
             searchParams.Label = label;
@@ -73,7 +74,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 queryParams["uid"] = ctx.KDPassportId;
             }
             queryParams["types"] = searchParams.Type;
-            // Domain and Location come from searchParams; the long overload never sets them.
+            // Domain and Location come from searchParams; the long overload never sets Location.
             queryParams["domain"] = searchParams.Domain;
             queryParams["module"] = searchParams.Module;
             queryParams["bizentity"] = searchParams.Bizentity;

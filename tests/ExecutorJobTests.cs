@@ -6,6 +6,10 @@ using Kingdee.BOS.FullTextSearch.Common;
 using Kingdee.BOS.FullTextSearch.Core;
 using Kingdee.BOS.FullTextSearch.Model;
 using Kingdee.BOS.JSON;
+using Newtonsoft.Json.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
 
 namespace Tests
@@ -34,6 +38,40 @@ namespace Tests
             Assert.Equal(new[] { "客户=华为技术", "单据状态=已审核", "日期=2024-03-05" }, summary.Fields.Select(f => f.Key + "=" + f.Value));
             Assert.Equal(("OpenBill", "打开单据"), (thumbnail.Action.Key, thumbnail.Action.Caption));
             Assert.Equal(new object[] { "sal_saleorder", "100001" }, (JSONArray)((JSONObject)thumbnail.Action.Args)["methodParam"]);
+        }
+
+        [Fact]
+        public void FastResult_AnEarlierSearchStillRunningLeavesTheLaterResult()
+        {
+            var region = (JObject)((JObject)typeof(SearchConfig).GetField("Settings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["Regions"]["default"];
+            var gate = new TcpListener(IPAddress.Loopback, 0);
+            gate.Start();
+            try
+            {
+                var view = Host.NewView();
+                region["port"] = ((IPEndPoint)gate.LocalEndpoint).Port.ToString();
+                try
+                {
+                    Host.Execute(view, SearchActionEnum.FastResult, "{\"Text\":\"小米\",\"Type\":\"All\"}");
+                    Assert.True(gate.Server.Poll(5000000, SelectMode.SelectRead));
+                }
+                finally
+                {
+                    region["port"] = "9201";
+                }
+                var held = gate.AcceptTcpClient();
+                Host.Execute(view, SearchActionEnum.FastResult, "{\"Text\":\"华为\",\"Type\":\"SAL_SaleOrder\"}");
+                Assert.NotNull(Host.Poll(view, SearchActionEnum.GetAIESResult));
+                // The earlier search's index request fails only now, after the later search has its result.
+                held.Close();
+                Thread.Sleep(500);
+                var thumbnail = Assert.Single((List<SearchThumbnail>)Assert.Single(Host.Execute(view, SearchActionEnum.GetAIESResult, "{}")).Data);
+                Assert.Equal("SO-0001", thumbnail.Title);
+            }
+            finally
+            {
+                gate.Stop();
+            }
         }
 
         [Theory]

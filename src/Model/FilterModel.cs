@@ -79,7 +79,7 @@ namespace Kingdee.BOS.FullTextSearch.Model
         }
 
         public string Type { get; set; }
-        public string Domain { get; }
+        public string Domain { get; set; }
         public string Module { get; set; }
         public string Bizentity { get; set; }
         public string Label { get; set; }
