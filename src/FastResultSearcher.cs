@@ -37,24 +37,24 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             List<SearchThumbnail> list = new List<SearchThumbnail>();
             int fastResultLimit = SearchConfig.FastResultLimit;
-            int num = fastResultLimit;
+            int limit = fastResultLimit;
             SearchType searchType = availableSearchTypes.FirstOrDefault((SearchType p) => StringUtils.EqualsIgnoreCase(p.Id, type));
             if (searchType != null)
             {
                 // Menus are searched first and take their share of the limit. Every later source
                 // only gets what remains, computed as fastResultLimit minus the items already
                 // collected.
-                if (num > 0 && this.CanSearch(type, availableSearchTypes, SearchTypeEnum.AppMenu))
+                if (limit > 0 && this.CanSearch(type, availableSearchTypes, SearchTypeEnum.AppMenu))
                 {
-                    this.AddAll<SearchThumbnail>(list, this.SearchAppMenu(view.Context, text, num));
-                    num = fastResultLimit - list.Count;
+                    this.AddAll<SearchThumbnail>(list, this.SearchAppMenu(view.Context, text, limit));
+                    limit = fastResultLimit - list.Count;
                 }
                 // Document search is attempted only when more than three search types are
                 // available. In every other branch SESSION_BILLFORMRESULT is reset to an empty
                 // list, so the result of an earlier query is never shown.
                 if (availableSearchTypes.Count > 3)
                 {
-                    if (num > 0 && searchType.IsAllOrFormType())
+                    if (limit > 0 && searchType.IsAllOrFormType())
                     {
                         // The session holds the current list object, not a snapshot. Help results
                         // appended later in this method go into the same list, so a reader of
@@ -71,12 +71,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
                             object current;
                             try
                             {
-                                // num is captured by the closure. It is read when the task runs,
+                                // limit is captured by the closure. It is read when the task runs,
                                 // so it holds the menu-adjusted remainder. Example: a limit of 10
                                 // with 3 menu hits passes 7.
-                                IList<SearchThumbnail> fastFormResult = this.SearchBillForm(type, text, num, view);
-                                bool flag = fastFormResult == null;
-                                if (flag)
+                                IList<SearchThumbnail> fastFormResult = this.SearchBillForm(type, text, limit, view);
+                                if (fastFormResult == null)
                                 {
                                     fastFormResult = new List<SearchThumbnail>();
                                 }
@@ -111,14 +110,12 @@ namespace Kingdee.BOS.FullTextSearch.Core
             }
             // This block runs even when the requested type is not among the available types. In
             // that case only the "help" type can still return results.
-            bool flag2 = num > 0;
-            if (flag2)
+            if (limit > 0)
             {
-                bool flag3 = StringUtils.EqualsIgnoreCase(type, "help");
-                if (flag3)
+                if (StringUtils.EqualsIgnoreCase(type, "help"))
                 {
-                    this.AddAll<SearchThumbnail>(list, this.SearchHelp(view, text, num));
-                    num = fastResultLimit - list.Count;
+                    this.AddAll<SearchThumbnail>(list, this.SearchHelp(view, text, limit));
+                    limit = fastResultLimit - list.Count;
                 }
             }
             return list;
@@ -126,13 +123,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
         private void AddAll<T>(IList<T> list, IList<T> piece)
         {
-            bool flag = piece == null;
-            if (!flag)
+            if (piece != null)
             {
                 // This assumes the target is a List<T>. Every caller here passes one. A null piece
                 // is ignored, so searchers may return null to mean no results.
-                List<T> list2 = list as List<T>;
-                list2.AddRange(piece);
+                (list as List<T>).AddRange(piece);
             }
         }
 
@@ -144,11 +139,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
         private List<SearchThumbnail> SearchAppMenu(Context ctx, string keyword, int limit)
         {
             AppSearcher appSearcher = new AppSearcher();
-            bool containsParentAppName = true;
-            bool containsDomainName = true;
-            List<IDictionary<string, object>> list = appSearcher.SearchMenu(ctx, keyword, limit, containsParentAppName, containsDomainName);
-            List<SearchThumbnail> list2 = new List<SearchThumbnail>(list.Count);
-            foreach (IDictionary<string, object> dictionary in list)
+            bool filterHidedMenu = true;
+            bool filterNoPermMenu = true;
+            List<IDictionary<string, object>> menus = appSearcher.SearchMenu(ctx, keyword, limit, filterHidedMenu, filterNoPermMenu);
+            List<SearchThumbnail> result = new List<SearchThumbnail>(menus.Count);
+            foreach (IDictionary<string, object> dictionary in menus)
             {
                 string icon = dictionary["icon"].GetString();
                 string id = dictionary["id"].GetString();
@@ -172,43 +167,42 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 SearchBillFormSummary searchBillFormSummary = new SearchBillFormSummary();
                 searchBillFormSummary.Title = summaryName;
                 searchBillFormSummary.Icon = icon;
-                List<Entry<string, string>> list3 = new List<Entry<string, string>>();
-                list3.Add(new Entry<string, string>(ResManager.LoadKDString("所属子系统", "00221619030031938", SubSystemType.BOS, new object[0]), cloudName));
-                list3.Add(new Entry<string, string>(ResManager.LoadKDString("所属领域", "00221619030031939", SubSystemType.BOS, new object[0]), appName));
-                searchBillFormSummary.Fields = list3;
+                List<Entry<string, string>> fields = new List<Entry<string, string>>();
+                fields.Add(new Entry<string, string>(ResManager.LoadKDString("所属子系统", "00221619030031938", SubSystemType.BOS, new object[0]), cloudName));
+                fields.Add(new Entry<string, string>(ResManager.LoadKDString("所属领域", "00221619030031939", SubSystemType.BOS, new object[0]), appName));
+                searchBillFormSummary.Fields = fields;
                 SearchAction searchAction = new SearchAction();
                 searchAction.Key = SearchActionEnum.OpenApp.ToString();
                 searchAction.Caption = ResManager.LoadKDString("打开菜单", "00221619030031940", SubSystemType.BOS, new object[0]);
                 searchAction.Args = SearchAction.createArgs(new object[] { appId, id });
                 searchThumbnail.Action = searchAction;
-                SearchAction searchAction2 = new SearchAction();
-                searchAction2.Key = SearchActionEnum.FavouriteApp.ToString();
-                searchAction2.Caption = ResManager.LoadKDString("收藏菜单", "00221619030032749", SubSystemType.BOS, new object[0]);
-                searchAction2.Args = SearchAction.createArgs(new object[] { appId, id });
+                SearchAction favouriteAction = new SearchAction();
+                favouriteAction.Key = SearchActionEnum.FavouriteApp.ToString();
+                favouriteAction.Caption = ResManager.LoadKDString("收藏菜单", "00221619030032749", SubSystemType.BOS, new object[0]);
+                favouriteAction.Args = SearchAction.createArgs(new object[] { appId, id });
                 // Favouriting keeps the panel open. Opening the menu does not.
-                searchAction2.IsKeepOpen = true;
+                favouriteAction.IsKeepOpen = true;
                 // The first action is the default one: it is also set as the thumbnail's own
                 // action.
-                searchBillFormSummary.Action = new SearchAction[] { searchAction, searchAction2 };
+                searchBillFormSummary.Action = new SearchAction[] { searchAction, favouriteAction };
                 searchThumbnail.Summary = searchBillFormSummary;
-                list2.Add(searchThumbnail);
+                result.Add(searchThumbnail);
             }
-            return list2;
+            return result;
         }
 
         private List<SearchThumbnail> SearchHelp(IDynamicFormView view, string text, int limit)
         {
-            List<Dictionary<string, string>> list = HelpSearcher.SearchKnowledge(view, text, limit);
-            bool flag = list == null;
-            List<SearchThumbnail> list2;
-            if (flag)
+            List<Dictionary<string, string>> helpItems = HelpSearcher.SearchKnowledge(view, text, limit);
+            List<SearchThumbnail> result;
+            if (helpItems == null)
             {
-                list2 = null;
+                result = null;
             }
             else
             {
-                List<SearchThumbnail> list3 = new List<SearchThumbnail>(list.Count);
-                foreach (IDictionary<string, string> dictionary in list)
+                result = new List<SearchThumbnail>(helpItems.Count);
+                foreach (IDictionary<string, string> dictionary in helpItems)
                 {
                     // Every help record is expected to carry all of these keys. The dictionary
                     // indexer throws when a key is missing.
@@ -236,11 +230,10 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     searchThumbnail.Action = searchAction;
                     searchHelpSummary.Action = new SearchAction[] { searchAction };
                     searchThumbnail.Summary = searchHelpSummary;
-                    list3.Add(searchThumbnail);
+                    result.Add(searchThumbnail);
                 }
-                list2 = list3;
             }
-            return list2;
+            return result;
         }
 
         /// <summary>
@@ -249,31 +242,29 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         private int ParseViewCount(string v)
         {
-            bool flag = ObjectUtils.IsNullOrEmptyOrWhiteSpace(v);
-            int num;
-            if (flag)
+            int count;
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(v))
             {
-                num = 0;
+                count = 0;
             }
             else
             {
                 try
                 {
-                    num = int.Parse(v);
+                    count = int.Parse(v);
                 }
                 catch (FormatException)
                 {
-                    num = 0;
+                    count = 0;
                 }
             }
-            return num;
+            return count;
         }
 
         private IList<SearchThumbnail> SearchBillForm(string type, string text, int limit, IDynamicFormView view)
         {
-            bool flag = limit < 1;
             IList<SearchThumbnail> list;
-            if (flag)
+            if (limit < 1)
             {
                 list = null;
             }
@@ -282,31 +273,29 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 // Up to 1000 index hits are fetched across all forms. Each form's loaded result is
                 // then capped separately by limit, so the combined list can hold more than limit
                 // items when several forms match.
-                int num = 1000;
-                List<SearchType> searchType = new SearchTypeManager().GetSearchType(view);
-                IList<SearchThumbnail> list2 = new List<SearchThumbnail>();
+                int pageSize = 1000;
+                List<SearchType> searchTypes = new SearchTypeManager().GetSearchType(view);
+                IList<SearchThumbnail> thumbnails = new List<SearchThumbnail>();
                 // The result is keyed by form id. Each value holds that form's index documents,
                 // and each document carries a "pkid".
-                IDictionary<object, IList<IDictionary<string, object>>> dictionary = BillFormSearcher.Instance.FastResultSearch(view.Context, type, searchType, text, 0, num);
-                bool flag2 = dictionary == null || dictionary.Count == 0;
-                if (flag2)
+                IDictionary<object, IList<IDictionary<string, object>>> formHits = BillFormSearcher.Instance.FastResultSearch(view.Context, type, searchTypes, text, 0, pageSize);
+                if (formHits == null || formHits.Count == 0)
                 {
                     list = null;
                 }
                 else
                 {
-                    foreach (KeyValuePair<object, IList<IDictionary<string, object>>> keyValuePair in dictionary)
+                    foreach (KeyValuePair<object, IList<IDictionary<string, object>>> keyValuePair in formHits)
                     {
                         // Forms with no search configuration come back as null and are skipped.
                         // The other forms are not affected.
                         FastResultSearcher.BillFormSearchParam billFormSearchParam = this.BuildBillFormSearchParam(view.Context, keyValuePair.Key.ToString(), keyValuePair.Value, limit);
-                        bool flag3 = billFormSearchParam == null;
-                        if (!flag3)
+                        if (billFormSearchParam != null)
                         {
-                            this.AddAll<SearchThumbnail>(list2, this.SearchBillFormMethod(view.Context, searchType, billFormSearchParam));
+                            this.AddAll<SearchThumbnail>(thumbnails, this.SearchBillFormMethod(view.Context, searchTypes, billFormSearchParam));
                         }
                     }
-                    list = list2;
+                    list = thumbnails;
                 }
             }
             return list;
@@ -318,92 +307,85 @@ namespace Kingdee.BOS.FullTextSearch.Core
             billFormSearchParam.SubTitleField = new FastResultSearcher.Value(string.Empty, null);
             billFormSearchParam.ThumbnailTitleField = new FastResultSearcher.Value(string.Empty, null);
             billFormSearchParam.SummaryTitleField = new FastResultSearcher.Value(string.Empty, null);
-            string text = string.Empty;
-            List<string> list = new List<string>();
-            List<string> list2 = new List<string>();
-            List<string> list3 = new List<string>();
+            string iconKey = string.Empty;
+            List<string> dbFields = new List<string>();
+            List<string> summaryFieldNames = new List<string>();
+            List<string> summaryFields = new List<string>();
             DynamicObject esEntitySearchCfg = ESEntityConfigServiceHelper.GetEsEntitySearchCfg(ctx, formId);
-            bool flag = esEntitySearchCfg == null;
-            FastResultSearcher.BillFormSearchParam billFormSearchParam2;
-            if (flag)
+            FastResultSearcher.BillFormSearchParam result;
+            if (esEntitySearchCfg == null)
             {
-                billFormSearchParam2 = null;
+                result = null;
             }
             else
             {
-                List<Tuple<int, Field>> list4 = new List<Tuple<int, Field>>();
+                List<Tuple<int, Field>> summaryFieldsWithOrder = new List<Tuple<int, Field>>();
                 FormMetadata cachedFormMetaData = FormMetaDataCache.GetCachedFormMetaData(ctx, formId);
-                DynamicObjectCollection dynamicObjectCollection = esEntitySearchCfg["ESEntityCfgEntry"] as DynamicObjectCollection;
-                bool flag2 = false;
+                DynamicObjectCollection cfgEntries = esEntitySearchCfg["ESEntityCfgEntry"] as DynamicObjectCollection;
                 // Only the fields marked IsSummary that also exist in the form metadata become
                 // summary lines. They are sorted by OrderNum further below. A field marked
                 // IsSubTitle is loaded even if it is not a summary field, and when several are
                 // marked, the last one wins as the subtitle.
-                foreach (DynamicObject dynamicObject in dynamicObjectCollection)
+                foreach (DynamicObject cfgEntry in cfgEntries)
                 {
-                    flag2 = Convert.ToBoolean(dynamicObject["IsSummary"]);
-                    string text2 = dynamicObject["FieldKey"].ToString();
-                    bool flag3 = flag2;
-                    if (flag3)
+                    bool isSummary = Convert.ToBoolean(cfgEntry["IsSummary"]);
+                    string fieldKey = cfgEntry["FieldKey"].ToString();
+                    if (isSummary)
                     {
-                        Field field = cachedFormMetaData.BusinessInfo.GetField(text2);
-                        bool flag4 = field == null;
-                        if (flag4)
+                        Field field = cachedFormMetaData.BusinessInfo.GetField(fieldKey);
+                        if (field == null)
                         {
                             continue;
                         }
-                        list4.Add(new Tuple<int, Field>(Convert.ToInt32(dynamicObject["OrderNum"]), field));
+                        summaryFieldsWithOrder.Add(new Tuple<int, Field>(Convert.ToInt32(cfgEntry["OrderNum"]), field));
                     }
-                    bool flag5 = Convert.ToBoolean(dynamicObject["IsSubTitle"]);
-                    if (flag5)
+                    if (Convert.ToBoolean(cfgEntry["IsSubTitle"]))
                     {
-                        billFormSearchParam.SubTitleField = new FastResultSearcher.Value(text2, null);
-                        list.Add(text2);
+                        billFormSearchParam.SubTitleField = new FastResultSearcher.Value(fieldKey, null);
+                        dbFields.Add(fieldKey);
                     }
                 }
                 // Element type 400 is treated as base data: its name field supplies both titles.
                 // Any other form falls back to the bill number field, and when that is absent both
                 // titles stay empty.
-                bool flag6 = cachedFormMetaData.BusinessInfo.GetForm().ElementType == 400;
-                if (flag6)
+                if (cachedFormMetaData.BusinessInfo.GetForm().ElementType == 400)
                 {
                     string nameFieldKey = cachedFormMetaData.BusinessInfo.GetForm().NameFieldKey;
-                    list.Add(nameFieldKey);
+                    dbFields.Add(nameFieldKey);
                     billFormSearchParam.ThumbnailTitleField = new FastResultSearcher.Value(nameFieldKey, null);
                     billFormSearchParam.SummaryTitleField = new FastResultSearcher.Value(nameFieldKey, null);
                 }
                 else
                 {
                     Field billNoField = cachedFormMetaData.BusinessInfo.GetBillNoField();
-                    bool flag7 = billNoField != null;
-                    if (flag7)
+                    if (billNoField != null)
                     {
-                        list.Add(billNoField.Key);
+                        dbFields.Add(billNoField.Key);
                         billFormSearchParam.ThumbnailTitleField = new FastResultSearcher.Value(billNoField.Key, null);
                         billFormSearchParam.SummaryTitleField = new FastResultSearcher.Value(billNoField.Key, null);
                     }
                 }
                 // The summary keys and their display names come from the same ordered list, so the
                 // index j refers to the same field in both lists.
-                List<Field> list5 = list4.OrderBy((Tuple<int, Field> f) => f.Item1).Select((Tuple<int, Field> f) => f.Item2).ToList<Field>();
-                list3 = list5.Select((Field a) => a.Key).ToList<string>();
-                list2 = list5.Select((Field a) => a.Name.ToString()).ToList<string>();
+                List<Field> orderedSummaryFields = summaryFieldsWithOrder.OrderBy((Tuple<int, Field> f) => f.Item1).Select((Tuple<int, Field> f) => f.Item2).ToList<Field>();
+                summaryFields = orderedSummaryFields.Select((Field a) => a.Key).ToList<string>();
+                summaryFieldNames = orderedSummaryFields.Select((Field a) => a.Name.ToString()).ToList<string>();
                 // The icon key is still the empty string here, so an empty entry is added to the
                 // field list. GetValue returns "" for any blank key, so the icon is always empty
                 // for bill forms and the per-form icon fallback below always applies.
-                list.Add(text);
-                list.AddRange(list3);
-                billFormSearchParam.formId = formId;
+                dbFields.Add(iconKey);
+                dbFields.AddRange(summaryFields);
+                billFormSearchParam.FormId = formId;
                 billFormSearchParam.EsDataList = esDataList;
                 billFormSearchParam.EspkidKey = DtsUtil.ESPkidKey;
-                billFormSearchParam.IconField = new FastResultSearcher.Value(text, null);
-                billFormSearchParam.DbFields = list;
-                billFormSearchParam.SummaryFields = list3;
-                billFormSearchParam.SummaryFieldNames = list2;
+                billFormSearchParam.IconField = new FastResultSearcher.Value(iconKey, null);
+                billFormSearchParam.DbFields = dbFields;
+                billFormSearchParam.SummaryFields = summaryFields;
+                billFormSearchParam.SummaryFieldNames = summaryFieldNames;
                 billFormSearchParam.Limit = limit;
-                billFormSearchParam2 = billFormSearchParam;
+                result = billFormSearchParam;
             }
-            return billFormSearchParam2;
+            return result;
         }
 
         /// <summary>
@@ -413,9 +395,8 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         private List<string> GetNotAllowFieldKeyList(Context ctx, BusinessInfo businessInfo)
         {
-            bool flag = businessInfo == null;
             List<string> list;
-            if (flag)
+            if (businessInfo == null)
             {
                 list = new List<string>();
             }
@@ -423,30 +404,27 @@ namespace Kingdee.BOS.FullTextSearch.Core
             {
                 string id = businessInfo.GetForm().Id;
                 string orgFieldKey = this.GetOrgFieldKey(businessInfo);
-                List<BusinessObject> list2 = new List<BusinessObject>();
+                List<BusinessObject> businessObjects = new List<BusinessObject>();
                 BusinessObject businessObject = new BusinessObject(ctx.CurrentOrganizationInfo.ID)
                 {
                     Id = id,
                     pkId = id,
                     UserId = ctx.UserId
                 };
-                bool flag2 = !orgFieldKey.IsNullOrEmptyOrWhiteSpace();
-                if (flag2)
+                if (!orgFieldKey.IsNullOrEmptyOrWhiteSpace())
                 {
                     businessObject.OrgFieldAndValue.Add(orgFieldKey, ctx.CurrentOrganizationInfo.ID);
                 }
-                list2.Add(businessObject);
-                Dictionary<string, List<string>> notAllowFieldList = PermissionServiceHelper.GetNotAllowFieldList(ctx, list2, FieldInv.Read);
-                bool flag3 = !notAllowFieldList.IsEmpty<KeyValuePair<string, List<string>>>();
-                if (flag3)
+                businessObjects.Add(businessObject);
+                Dictionary<string, List<string>> notAllowFieldList = PermissionServiceHelper.GetNotAllowFieldList(ctx, businessObjects, FieldInv.Read);
+                if (!notAllowFieldList.IsEmpty<KeyValuePair<string, List<string>>>())
                 {
-                    List<string> list3 = null;
-                    bool flag4 = notAllowFieldList.TryGetValue(id, out list3) && !list3.IsEmpty<string>();
-                    if (flag4)
+                    List<string> formFieldKeys = null;
+                    if (notAllowFieldList.TryGetValue(id, out formFieldKeys) && !formFieldKeys.IsEmpty<string>())
                     {
                         // The same key can be reported more than once, so duplicates are removed
                         // before filtering.
-                        return list3.Distinct<string>().ToList<string>();
+                        return formFieldKeys.Distinct<string>().ToList<string>();
                     }
                 }
                 list = new List<string>();
@@ -461,29 +439,26 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         private string GetOrgFieldKey(BusinessInfo businessInfo)
         {
-            string text = string.Empty;
-            bool flag = businessInfo.GetForm().ElementType == 400;
-            if (flag)
+            string orgFieldKey = string.Empty;
+            if (businessInfo.GetForm().ElementType == 400)
             {
-                text = businessInfo.GetForm().UseOrgFieldKey;
+                orgFieldKey = businessInfo.GetForm().UseOrgFieldKey;
             }
             else
             {
-                bool flag2 = businessInfo.GetForm().ElementType == 100 && businessInfo.MainOrgField != null;
-                if (flag2)
+                if (businessInfo.GetForm().ElementType == 100 && businessInfo.MainOrgField != null)
                 {
-                    text = businessInfo.MainOrgField.Key;
+                    orgFieldKey = businessInfo.MainOrgField.Key;
                 }
             }
-            return text;
+            return orgFieldKey;
         }
 
         private IList<SearchThumbnail> SearchBillFormMethod(Context ctx, List<SearchType> searchTypes, FastResultSearcher.BillFormSearchParam param)
         {
             IList<IDictionary<string, object>> esDataList = param.EsDataList;
-            bool flag = esDataList == null || esDataList.Count == 0;
             IList<SearchThumbnail> list;
-            if (flag)
+            if (esDataList == null || esDataList.Count == 0)
             {
                 list = null;
             }
@@ -495,21 +470,19 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 // Vouchers are titled from year, period and voucher group/number rather than a
                 // single field, so those four columns are forced into the load. The summary title
                 // is then blanked.
-                bool flag2 = StringUtils.EqualsIgnoreCase(param.FormId, "GL_VOUCHER");
-                if (flag2)
+                if (StringUtils.EqualsIgnoreCase(param.FormId, "GL_VOUCHER"))
                 {
-                    string[] array = new string[] { "FYEAR", "FPERIOD", "FVOUCHERGROUPID", "FVOUCHERGROUPNO" };
-                    foreach (string text in array)
+                    string[] voucherTitleFields = new string[] { "FYEAR", "FPERIOD", "FVOUCHERGROUPID", "FVOUCHERGROUPNO" };
+                    foreach (string voucherTitleField in voucherTitleFields)
                     {
-                        bool flag3 = !dbFields.Contains(text, StringComparer.OrdinalIgnoreCase);
-                        if (flag3)
+                        if (!dbFields.Contains(voucherTitleField, StringComparer.OrdinalIgnoreCase))
                         {
-                            dbFields.Add(text);
+                            dbFields.Add(voucherTitleField);
                         }
                     }
-                    param.summaryTitleField = new FastResultSearcher.Value(string.Empty, null);
+                    param.SummaryTitleField = new FastResultSearcher.Value(string.Empty, null);
                 }
-                IList<SearchThumbnail> list2 = new List<SearchThumbnail>(esDataList.Count);
+                IList<SearchThumbnail> thumbnails = new List<SearchThumbnail>(esDataList.Count);
                 FormMetadata cachedFormMetaData = FormMetaDataCache.GetCachedFormMetaData(ctx, param.FormId);
                 List<string> notAllowFieldKeyList = this.GetNotAllowFieldKeyList(ctx, cachedFormMetaData.BusinessInfo);
                 // Fields the user may not read are removed before loading. If nothing is left, the
@@ -517,48 +490,45 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 dbFields = (from a in dbFields
                     where !notAllowFieldKeyList.Contains(a)
                     select a).ToList<string>();
-                bool flag4 = dbFields.Count == 0;
-                if (flag4)
+                if (dbFields.Count == 0)
                 {
                     list = null;
                 }
                 else
                 {
-                    List<string> list3 = new List<string>();
-                    foreach (string text2 in dbFields)
+                    List<string> loadFieldKeys = new List<string>();
+                    foreach (string dbField in dbFields)
                     {
                         // A dotted key such as "F.Name" refers to a property of a base data field.
                         // Only the part before the dot, "F", is needed to build the sub business
                         // object.
-                        string[] array3 = text2.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                        bool flag5 = array3.Length >= 2;
-                        if (flag5)
+                        string[] keyParts = dbField.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        if (keyParts.Length >= 2)
                         {
-                            list3.Add(array3[0]);
+                            loadFieldKeys.Add(keyParts[0]);
                         }
                         else
                         {
-                            list3.Add(text2);
+                            loadFieldKeys.Add(dbField);
                         }
                     }
-                    BusinessInfo subBusinessInfo = cachedFormMetaData.BusinessInfo.GetSubBusinessInfo(list3.ToList<string>());
+                    BusinessInfo subBusinessInfo = cachedFormMetaData.BusinessInfo.GetSubBusinessInfo(loadFieldKeys.ToList<string>());
                     // Single quotes are doubled because the ids are spliced into the IN clause as
                     // string literals. Example: O'B becomes 'O''B'.
-                    IEnumerable<string> enumerable = esDataList.Select((IDictionary<string, object> a) => a["pkid"].ToString().Replace("'", "''"));
+                    IEnumerable<string> pkids = esDataList.Select((IDictionary<string, object> a) => a["pkid"].ToString().Replace("'", "''"));
                     List<Organization> userOrg = PermissionServiceHelper.GetUserOrg(ctx);
                     // Data permission and the user's organizations are applied on load. Index hits
                     // the user may not see drop out here and produce no item.
                     QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter
                     {
                         FormId = param.FormId,
-                        FilterClauseWihtKey = string.Format(" {0} in ('{1}')", cachedFormMetaData.BusinessInfo.GetForm().PkFieldName, string.Join("','", enumerable)),
+                        FilterClauseWihtKey = string.Format(" {0} in ('{1}')", cachedFormMetaData.BusinessInfo.GetForm().PkFieldName, string.Join("','", pkids)),
                         Limit = param.Limit,
                         RequiresDataPermission = true,
                         IsolationOrgList = userOrg.Select((Organization a) => a.Id).ToList<long>()
                     };
-                    DynamicObject[] array4 = BusinessDataServiceHelper.Load(ctx, subBusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-                    bool flag6 = array4 == null || array4.Length == 0;
-                    if (flag6)
+                    DynamicObject[] rows = BusinessDataServiceHelper.Load(ctx, subBusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
+                    if (rows == null || rows.Length == 0)
                     {
                         list = null;
                     }
@@ -566,58 +536,51 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     {
                         // Items follow the order of the index hits, not the order in which the
                         // database returns rows. Hits with no loaded row are skipped.
-                        foreach (IDictionary<string, object> dictionary in esDataList)
+                        foreach (IDictionary<string, object> esData in esDataList)
                         {
-                            string pkid = dictionary["pkid"].ToString();
-                            DynamicObject dynamicObject = array4.FirstOrDefault((DynamicObject a) => a["Id"].ToString() == pkid);
-                            bool flag7 = dynamicObject != null;
-                            if (flag7)
+                            string pkid = esData["pkid"].ToString();
+                            DynamicObject dynamicObject = rows.FirstOrDefault((DynamicObject a) => a["Id"].ToString() == pkid);
+                            if (dynamicObject != null)
                             {
                                 SearchThumbnail searchThumbnail = new SearchThumbnail();
                                 searchThumbnail.TypeId = param.FormId;
                                 searchThumbnail.TypeName = cachedFormMetaData.BusinessInfo.GetForm().Name.ToString();
-                                bool flag8 = StringUtils.EqualsIgnoreCase(param.FormId, "GL_VOUCHER");
-                                if (flag8)
+                                if (StringUtils.EqualsIgnoreCase(param.FormId, "GL_VOUCHER"))
                                 {
-                                    string text3 = "";
+                                    string voucherTitle = "";
                                     // Each part is added only if it survived the permission
                                     // filter. Example: year 2024 and period 3 give "2024年 3期 "
                                     // followed by the group and number.
-                                    bool flag9 = dbFields.Contains("FYEAR", StringComparer.OrdinalIgnoreCase);
-                                    if (flag9)
+                                    if (dbFields.Contains("FYEAR", StringComparer.OrdinalIgnoreCase))
                                     {
-                                        text3 = text3 + this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FYEAR") + ResManager.LoadKDString("年 ", "00221619030031942", SubSystemType.BOS, new object[0]);
+                                        voucherTitle = voucherTitle + this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FYEAR") + ResManager.LoadKDString("年 ", "00221619030031942", SubSystemType.BOS, new object[0]);
                                     }
-                                    bool flag10 = dbFields.Contains("FPERIOD", StringComparer.OrdinalIgnoreCase);
-                                    if (flag10)
+                                    if (dbFields.Contains("FPERIOD", StringComparer.OrdinalIgnoreCase))
                                     {
-                                        text3 = text3 + this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FPERIOD") + ResManager.LoadKDString("期 ", "00221619030031943", SubSystemType.BOS, new object[0]);
+                                        voucherTitle = voucherTitle + this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FPERIOD") + ResManager.LoadKDString("期 ", "00221619030031943", SubSystemType.BOS, new object[0]);
                                     }
-                                    bool flag11 = dbFields.Contains("FVOUCHERGROUPID", StringComparer.OrdinalIgnoreCase);
-                                    if (flag11)
+                                    if (dbFields.Contains("FVOUCHERGROUPID", StringComparer.OrdinalIgnoreCase))
                                     {
-                                        text3 += this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FVOUCHERGROUPID");
+                                        voucherTitle += this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FVOUCHERGROUPID");
                                     }
-                                    bool flag12 = dbFields.Contains("FVOUCHERGROUPNO", StringComparer.OrdinalIgnoreCase);
-                                    if (flag12)
+                                    if (dbFields.Contains("FVOUCHERGROUPNO", StringComparer.OrdinalIgnoreCase))
                                     {
-                                        text3 += this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FVOUCHERGROUPNO");
+                                        voucherTitle += this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, "FVOUCHERGROUPNO");
                                     }
-                                    searchThumbnail.Title = text3;
+                                    searchThumbnail.Title = voucherTitle;
                                 }
                                 else
                                 {
-                                    searchThumbnail.Title = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.thumbnailTitleField.key);
+                                    searchThumbnail.Title = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.ThumbnailTitleField.Key);
                                 }
-                                searchThumbnail.SubTitle = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.SubTitleField.key);
-                                searchThumbnail.Icon = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.IconField.key);
+                                searchThumbnail.SubTitle = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.SubTitleField.Key);
+                                searchThumbnail.Icon = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.IconField.Key);
                                 SearchBillFormSummary searchBillFormSummary = new SearchBillFormSummary();
-                                searchBillFormSummary.Title = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.summaryTitleField.key);
-                                searchBillFormSummary.Icon = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.IconField.key);
+                                searchBillFormSummary.Title = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.SummaryTitleField.Key);
+                                searchBillFormSummary.Icon = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, param.IconField.Key);
                                 // When no icon was found, a fixed image is used for a few known
                                 // forms. Other forms keep an empty icon.
-                                bool flag13 = searchThumbnail.Icon.IsNullOrEmpty();
-                                if (flag13)
+                                if (searchThumbnail.Icon.IsNullOrEmpty())
                                 {
                                     switch (param.FormId.ToUpper())
                                     {
@@ -655,7 +618,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                                             break;
                                     }
                                 }
-                                List<Entry<string, string>> list4 = new List<Entry<string, string>>(summaryFields.Count);
+                                List<Entry<string, string>> summaryLines = new List<Entry<string, string>>(summaryFields.Count);
                                 for (int j = 0; j < summaryFields.Count; j++)
                                 {
                                     // A summary field the user may not read was not loaded, so it
@@ -665,17 +628,17 @@ namespace Kingdee.BOS.FullTextSearch.Core
                                         continue;
                                     }
                                     string value = this.GetValue(cachedFormMetaData.BusinessInfo, dynamicObject, summaryFields[j]);
-                                    list4.Add(new Entry<string, string>(summaryFieldNames[j], value));
+                                    summaryLines.Add(new Entry<string, string>(summaryFieldNames[j], value));
                                 }
-                                searchBillFormSummary.Fields = list4;
+                                searchBillFormSummary.Fields = summaryLines;
                                 SearchAction searchAction = this.CreateBillFormAction(searchTypes, param.FormId, pkid);
                                 searchThumbnail.Action = searchAction;
                                 searchBillFormSummary.Action = new SearchAction[] { searchAction };
                                 searchThumbnail.Summary = searchBillFormSummary;
-                                list2.Add(searchThumbnail);
+                                thumbnails.Add(searchThumbnail);
                             }
                         }
-                        list = list2;
+                        list = thumbnails;
                     }
                 }
             }
@@ -686,16 +649,15 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             SearchAction searchAction = new SearchAction();
             searchAction.Key = SearchActionEnum.OpenBill.ToString();
-            string text = ResManager.LoadKDString("查看详情", "00221619030031944", SubSystemType.BOS, new object[0]);
+            string caption = ResManager.LoadKDString("查看详情", "00221619030031944", SubSystemType.BOS, new object[0]);
             SearchType searchType = searchTypes.FirstOrDefault((SearchType p) => StringUtils.EqualsIgnoreCase(p.Id, billFormId));
             // Types marked billService are captioned "open bill". All others keep "view details".
             // The arguments are the same either way.
-            bool flag = searchType != null && searchType.TypeEnum == SearchTypeEnum.billService;
-            if (flag)
+            if (searchType != null && searchType.TypeEnum == SearchTypeEnum.billService)
             {
-                text = ResManager.LoadKDString("打开单据", "00221619030031945", SubSystemType.BOS, new object[0]);
+                caption = ResManager.LoadKDString("打开单据", "00221619030031945", SubSystemType.BOS, new object[0]);
             }
-            searchAction.Caption = text;
+            searchAction.Caption = caption;
             searchAction.Args = SearchAction.createArgs(new object[] { billFormId, pkid });
             return searchAction;
         }
@@ -708,91 +670,82 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         private string GetValue(BusinessInfo businessInfo, DynamicObject dyn, string key)
         {
-            bool flag = key.IsNullOrEmptyOrWhiteSpace();
-            string text;
-            if (flag)
+            string value;
+            if (key.IsNullOrEmptyOrWhiteSpace())
             {
-                text = "";
+                value = "";
             }
             else
             {
-                string[] array = key.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                bool flag2 = array.Length >= 2;
-                if (flag2)
+                string[] keyParts = key.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                if (keyParts.Length >= 2)
                 {
-                    Field field = businessInfo.GetField(array[0]);
+                    Field field = businessInfo.GetField(keyParts[0]);
                     BaseDataField baseDataField = field as BaseDataField;
-                    bool flag3 = baseDataField == null;
-                    if (flag3)
+                    if (baseDataField == null)
                     {
-                        text = "";
+                        value = "";
                     }
                     else
                     {
                         DynamicObject dynamicObject = field.GetFieldValue(dyn) as DynamicObject;
                         // This branch has no null guard on the referenced object, unlike the
                         // undotted branch below.
-                        text = baseDataField.GetRefPropertyValue2(dynamicObject, array[1]).ToString();
+                        value = baseDataField.GetRefPropertyValue2(dynamicObject, keyParts[1]).ToString();
                     }
                 }
                 else
                 {
-                    Field field2 = businessInfo.GetField(key);
-                    bool flag4 = field2 == null;
-                    if (flag4)
+                    Field field = businessInfo.GetField(key);
+                    if (field == null)
                     {
-                        text = "";
+                        value = "";
                     }
                     else
                     {
-                        bool flag5 = field2 is BaseDataField;
-                        if (flag5)
+                        if (field is BaseDataField)
                         {
-                            BaseDataField baseDataField2 = field2 as BaseDataField;
-                            DynamicObject dynamicObject2 = field2.GetFieldValue(dyn) as DynamicObject;
-                            bool flag6 = dynamicObject2 == null;
-                            if (flag6)
+                            BaseDataField baseDataField = field as BaseDataField;
+                            DynamicObject dynamicObject = field.GetFieldValue(dyn) as DynamicObject;
+                            if (dynamicObject == null)
                             {
-                                text = "";
+                                value = "";
                             }
                             else
                             {
-                                text = baseDataField2.GetRefPropertyValue(dynamicObject2, baseDataField2.NameProperty.Key).ToString();
+                                value = baseDataField.GetRefPropertyValue(dynamicObject, baseDataField.NameProperty.Key).ToString();
                             }
                         }
                         else
                         {
-                            bool flag7 = field2 is ComboField;
-                            if (flag7)
+                            if (field is ComboField)
                             {
-                                string text2 = dyn[field2.PropertyName].ToString();
-                                bool flag8 = field2 is BillStatusField;
-                                if (flag8)
+                                string storedValue = dyn[field.PropertyName].ToString();
+                                if (field is BillStatusField)
                                 {
-                                    text = (field2 as BillStatusField).GetStatusName(text2);
+                                    value = (field as BillStatusField).GetStatusName(storedValue);
                                 }
                                 else
                                 {
-                                    bool flag9 = field2 is MulComboField;
-                                    if (flag9)
+                                    if (field is MulComboField)
                                     {
-                                        text = (field2 as MulComboField).GetMulEnumItemName(text2);
+                                        value = (field as MulComboField).GetMulEnumItemName(storedValue);
                                     }
                                     else
                                     {
-                                        text = (field2 as ComboField).GetEnumItemName(text2);
+                                        value = (field as ComboField).GetEnumItemName(storedValue);
                                     }
                                 }
                             }
                             else
                             {
-                                text = field2.GetFieldValue(dyn).GetString();
+                                value = field.GetFieldValue(dyn).GetString();
                             }
                         }
                     }
                 }
             }
-            return text;
+            return value;
         }
 
 
@@ -841,31 +794,27 @@ namespace Kingdee.BOS.FullTextSearch.Core
             List<SearchThumbnail> list = new List<SearchThumbnail>();
             SearchThumbnail searchThumbnail = new SearchThumbnail();
             searchThumbnail.TypeId = "SemanticSearch";
-            bool flag = StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.All.ToString());
-            if (flag)
+            if (StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.All.ToString()))
             {
                 searchThumbnail.TypeName = SearchTypeEnumDesc.GetDesc(SearchTypeEnum.All);
             }
             else
             {
-                bool flag2 = StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.Help.ToString());
-                if (flag2)
+                if (StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.Help.ToString()))
                 {
                     searchThumbnail.TypeName = SearchTypeEnumDesc.GetDesc(SearchTypeEnum.Help);
                 }
                 else
                 {
-                    bool flag3 = StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.AppMenu.ToString());
-                    if (flag3)
+                    if (StringUtils.EqualsIgnoreCase(type, SearchTypeEnum.AppMenu.ToString()))
                     {
                         searchThumbnail.TypeName = SearchTypeEnumDesc.GetDesc(SearchTypeEnum.AppMenu);
                     }
                     else
                     {
-                        List<SearchType> list2 = new SearchTypeManager().GetSearchType(view);
-                        SearchType searchType = list2.SingleOrDefault((SearchType p) => StringUtils.EqualsIgnoreCase(p.Id, billFormId));
-                        bool flag4 = searchType != null;
-                        if (flag4)
+                        List<SearchType> searchTypes = new SearchTypeManager().GetSearchType(view);
+                        SearchType searchType = searchTypes.SingleOrDefault((SearchType p) => StringUtils.EqualsIgnoreCase(p.Id, billFormId));
+                        if (searchType != null)
                         {
                             searchThumbnail.TypeName = searchType.Caption;
                         }
@@ -938,7 +887,6 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
         /// <summary>
         /// This carries one form's per-request load settings, built by BuildBillFormSearchParam.
-        /// SearchBillFormMethod reads the backing fields and the properties interchangeably.
         /// </summary>
         protected internal class BillFormSearchParam
         {
