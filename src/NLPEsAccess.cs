@@ -118,11 +118,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 // is returned rather than thrown.
                 String result = wc.UploadString(DtsUtil.GetEsDataServerUrl(ctx) + "/_search", "POST", queryString);
                 JSONObject resultObj = JSONObject.Parse(result);
-                JSONArray hits = DictionaryUtils.GetValue<JSONArray>((IDictionary<string, object>) DictionaryUtils.GetValue<JSONObject>((IDictionary<string, object>)resultObj, "hits"), "hits");
+                JSONArray hits = DictionaryUtils.GetValue<JSONArray>(DictionaryUtils.GetValue<JSONObject>(resultObj, "hits"), "hits");
                 foreach (object hit in hits)
                 {
                     JSONObject hitObj = hit as JSONObject;
-                    results.Add(DictionaryUtils.GetValue<JSONObject>((IDictionary<string, object>) hitObj, "_source"));
+                    results.Add(DictionaryUtils.GetValue<JSONObject>(hitObj, "_source"));
                 }
             }
             catch (Exception e)
@@ -139,16 +139,16 @@ namespace Kingdee.BOS.FullTextSearch.Core
             // braces; slot 0 takes the scoring clauses, slot 1 the record-type terms, slots 2 and
             // 3 paging. The outer minimum_should_match of 1 means a hit must match the phrase or
             // the wildcard clause, not only pass the filter.
-            var DOLLAR = "{{\"_source\":[\"entityname\",\"pkid\"],\"query\": {{\"bool\": {{\"should\": [{0}]," +
+            var queryTemplate = "{{\"_source\":[\"entityname\",\"pkid\"],\"query\": {{\"bool\": {{\"should\": [{0}]," +
                               "\"filter\": {{\"bool\": {{\"should\": [{1}]}}}},\"minimum_should_match\":1}}}},\"from\": {2},\"size\": {3}}}";
             // Fields are escaped and joined with "," so that, wrapped in the outer quotes, they
             // form a JSON string array; for "a","b" this gives a","b.
-            var operator_2 = string.Join("\",\"", Array.ConvertAll(searchFields, f => HttpUtility.JavaScriptStringEncode(f)));
+            var joinedFields = string.Join("\",\"", Array.ConvertAll(searchFields, f => HttpUtility.JavaScriptStringEncode(f)));
             var escapedKeyword = HttpUtility.JavaScriptStringEncode(keyword);
-            var multiMatch = string.Format("{{\"multi_match\": {{\"query\": \"{0}\",\"fields\": [\"{1}\"],\"type\":\"phrase\"}}}}", escapedKeyword, operator_2);
+            var multiMatch = string.Format("{{\"multi_match\": {{\"query\": \"{0}\",\"fields\": [\"{1}\"],\"type\":\"phrase\"}}}}", escapedKeyword, joinedFields);
             // The keyword is wrapped in leading and trailing wildcards so a partial term still
             // matches; AND requires every term of the keyword to be present.
-            var queryStringQuery = string.Format("{{\"query_string\": {{\"fields\": [\"{0}\"],\"query\": \"*{1}*\",\"default_operator\": \"AND\"}}}}", operator_2, escapedKeyword);
+            var queryStringQuery = string.Format("{{\"query_string\": {{\"fields\": [\"{0}\"],\"query\": \"*{1}*\",\"default_operator\": \"AND\"}}}}", joinedFields, escapedKeyword);
 
             var entityNameQuery = "";
             // "all", null or whitespace mean no single record type; the list of model-type
@@ -177,8 +177,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
             // When entityNameQuery stays empty (type "all" or blank with no Context, or a null
             // config list), the filter's should array is empty and does not narrow by record type.
-            DOLLAR = string.Format(DOLLAR, multiMatch + "," + queryStringQuery, entityNameQuery, from, size);
-            return DOLLAR;
+            return string.Format(queryTemplate, multiMatch + "," + queryStringQuery, entityNameQuery, from, size);
         }
 
         public static NLPEsAccess GetInstance(string region)
@@ -190,7 +189,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             // Every call stores a fresh instance for the region, replacing any earlier one; the
             // returned object has no Context, so entity-type filtering through it depends on the
             // caller passing a type.
-            return instances.AddOrUpdate(region, new NLPEsAccess(region), new Func<string, NLPEsAccess, NLPEsAccess>((k, v) => { return new NLPEsAccess(region); }));
+            return instances.AddOrUpdate(region, new NLPEsAccess(region), (k, v) => new NLPEsAccess(region));
         }
     }
 }

@@ -29,12 +29,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     DateTimeHelper.CurrentUnixTimeMillis() - start, result));
 
                 JSONObject serverResult = SerializationUtils.ConvertStringToJson<JSONObject>(result);
-                object data1 = serverResult.Get("data");
-                JObject data2 = data1 as JObject;
+                JObject outerData = serverResult.Get("data") as JObject;
                 // The reply must nest as data.data.result; any missing level throws here and falls
                 // into the catch below.
-                checkNotNull(data2);
-                JObject data = data2["data"] as JObject;
+                checkNotNull(outerData);
+                JObject data = outerData["data"] as JObject;
                 checkNotNull(data);
                 JArray tokens = data["result"] as JArray;
                 checkNotNull(tokens);

@@ -122,13 +122,13 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     return null;
                 }
 
-                String questionTmp = data.GetString("question");
-                if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(questionTmp))
+                String question = data.GetString("question");
+                if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(question))
                 {
                     return null;
                 }
 
-                return new NLURoute(tnumber, questionTmp);
+                return new NLURoute(tnumber, question);
             }
 
             string description = resultObj.GetString("description");
@@ -242,9 +242,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         private string GetDptid(long userId)
         {
-            string dptid = string.Empty;
-
-            return dptid;
+            return string.Empty;
         }
 
         private string NLPParseErrorCode => "data.nlp.nl2sql.parse";
