@@ -58,7 +58,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             var executor = new SearchActionExecutor();
             executor.View = view;
-            var actionName = Convert.ToString(action.ToString());
+            var actionName = action.ToString();
             try
             {
                 // The action is matched to a method of this class by name, ignoring case, so a
@@ -358,32 +358,32 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     result = "";
                 }
                 var filter = filters[i];
-                var fieldIndex = filter.Field;
+                var fieldKey = filter.Field;
                 if (StringUtils.EqualsIgnoreCase(filter.Field, "name"))
                 {
-                    fieldIndex = formMeta.BusinessInfo.GetForm().NameFieldKey;
+                    fieldKey = formMeta.BusinessInfo.GetForm().NameFieldKey;
                 }
                 else if (StringUtils.EqualsIgnoreCase(filter.Field, "billno"))
                 {
                     Field billNoField = formMeta.BusinessInfo.GetBillNoField();
                     if (billNoField != null)
                     {
-                        fieldIndex = billNoField.Key;
+                        fieldKey = billNoField.Key;
                     }
                 }
-                Field field = formMeta.BusinessInfo.GetField(fieldIndex);
+                Field field = formMeta.BusinessInfo.GetField(fieldKey);
                 // A dotted key such as "FSupplierId.FName" is looked up by its first part; the
                 // full key is still used in the filter text.
-                var fields = (fieldIndex ?? "").Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                var fields = (fieldKey ?? "").Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length == 2)
                 {
                     field = formMeta.BusinessInfo.GetField(fields[0]);
                 }
                 else
                 {
-                    field = formMeta.BusinessInfo.GetField(fieldIndex);
+                    field = formMeta.BusinessInfo.GetField(fieldKey);
                 }
-                if (field == null || !IsFieldName(fieldIndex))
+                if (field == null || !IsFieldName(fieldKey))
                 {
                     continue;
                 }
@@ -393,17 +393,17 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 switch (filter.Cp)
                 {
                     case "leftlike":
-                        result += string.Format(" {0} LIKE '{1}%' ", fieldIndex, EscapeSqlValue(firstValue));
+                        result += string.Format(" {0} LIKE '{1}%' ", fieldKey, EscapeSqlValue(firstValue));
                         break;
                     case "rightlike":
-                        result += string.Format(" {0} LIKE '%{1}' ", fieldIndex, EscapeSqlValue(firstValue));
+                        result += string.Format(" {0} LIKE '%{1}' ", fieldKey, EscapeSqlValue(firstValue));
                         break;
                     case "like":
-                        result += string.Format(" {0} LIKE '%{1}%' ", fieldIndex, EscapeSqlValue(firstValue));
+                        result += string.Format(" {0} LIKE '%{1}%' ", fieldKey, EscapeSqlValue(firstValue));
                         break;
                     case "is null":
                     case "is not null":
-                        result += string.Format(" {0} {1} ", fieldIndex, filter.Cp);
+                        result += string.Format(" {0} {1} ", fieldKey, filter.Cp);
                         break;
                     case "in":
                     case "not in":
@@ -416,7 +416,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                             continue;
                         }
                         var realValue = string.Join(",", filter.Value.Select(a => GetFieldValue(field, a)).ToArray());
-                        result += string.Format(" {0} {1} ({2}) ", fieldIndex, filter.Cp, realValue);
+                        result += string.Format(" {0} {1} ({2}) ", fieldKey, filter.Cp, realValue);
                         break;
                     case "between":
                         // between needs exactly two values; any other count adds nothing.
@@ -430,7 +430,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         {
                             continue;
                         }
-                        result += string.Format(" {0} BETWEEN {1} AND {2} ", fieldIndex, GetFieldValue(field, filter.Value[0]), GetFieldValue(field, filter.Value[1]));
+                        result += string.Format(" {0} BETWEEN {1} AND {2} ", fieldKey, GetFieldValue(field, filter.Value[0]), GetFieldValue(field, filter.Value[1]));
                         break;
                     default:
                         // Only the listed comparison operators are allowed into the filter text.
@@ -453,13 +453,13 @@ namespace Kingdee.BOS.FullTextSearch.Core
                             if(filter.Cp == "=")
                             {
                                 var second = dateTime.AddDays(1);
-                                result += string.Format(" {0}>={1} AND {0}<{2} ", fieldIndex, GetKSQlFormat(dateTime), GetKSQlFormat(second));
+                                result += string.Format(" {0}>={1} AND {0}<{2} ", fieldKey, GetKSQlFormat(dateTime), GetKSQlFormat(second));
                                 // The continue skips the generic comparison below, which would
                                 // otherwise append a second clause for the same filter.
                                 continue;
                             }                      
                         }
-                        result += string.Format(" {0} {1} {2}", fieldIndex, filter.Cp, GetFieldValue(field, firstValue));
+                        result += string.Format(" {0} {1} {2}", fieldKey, filter.Cp, GetFieldValue(field, firstValue));
                         break;
                 }
             }
@@ -516,7 +516,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             {
                 return string.Format("'{0}'", EscapeSqlValue(value));
             }
-            bool flag = true;
+            bool quoted = true;
             switch (field.FieldType)
             {
                 case SqlTinyInt:
@@ -529,18 +529,18 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 case SqlNumeric:
                 case SqlSmallMoney:
                 case SqlBigInt:
-                    flag = false;
+                    quoted = false;
                     value = ToNumericSqlValue(value);
                     break;
                 // Only SqlDatetime is turned into a timestamp literal here; DateTime.Parse throws
                 // on an unparsable value, which each caller checks beforehand.
                 case SqlDatetime:
-                    flag = false;
+                    quoted = false;
                     value = GetKSQlFormat(DateTime.Parse(value));
                     break;
             };
             // Types not listed above are written as quoted, escaped text.
-            if (!flag)
+            if (!quoted)
             {
                 return value;
             }
@@ -607,11 +607,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
         public void ShowBillForm(string billFormId, object billPkId)
         {
             OperationStatus status = OperationStatus.EDIT;
-            string billPkId2 = ObjectUtils.Object2String(billPkId);
+            string billPkIdText = ObjectUtils.Object2String(billPkId);
             FormMetadata formMetadata = MetaDataServiceHelper.GetFormMetaData(this.View.Context, billFormId);
             // Gives the status the user may open the record with under data permissions; when this
             // fails nothing is opened.
-            bool syncResult = BusinessDataServiceHelper.TryGetStatusByFuncDataAuth(this.View.Context, formMetadata.BusinessInfo, billFormId, billPkId2, out status);
+            bool syncResult = BusinessDataServiceHelper.TryGetStatusByFuncDataAuth(this.View.Context, formMetadata.BusinessInfo, billFormId, billPkIdText, out status);
             if (syncResult)
             {
                 var operation = formMetadata.BusinessInfo.GetForm().GetOperation(FormOperationEnum.View.ToString());
@@ -622,7 +622,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 }
                 // The record opens only when validation passes at the Init timing point; otherwise
                 // nothing is shown.
-                var result = BusinessDataServiceHelper.Validate(this.View.Context, formMetadata.BusinessInfo, new[] { billPkId2 }, operation.Operation, Kingdee.BOS.Core.Validation.Enum_TimingPoint.Init, null);
+                var result = BusinessDataServiceHelper.Validate(this.View.Context, formMetadata.BusinessInfo, new[] { billPkIdText }, operation.Operation, Kingdee.BOS.Core.Validation.Enum_TimingPoint.Init, null);
                 if (result.IsSuccess)
                 {
                     var parameter = new BillShowParameter
@@ -633,7 +633,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                     };
                     // The page id is built from the host page, form and key, so the same record
                     // opened again from this page reuses one id.
-                    parameter.PageId = this.View.PageId + billFormId + billPkId2;
+                    parameter.PageId = this.View.PageId + billFormId + billPkIdText;
                     parameter.OpenStyle.ShowType = ShowType.MainNewTabPage;
                     parameter.OpenStyle.TagetKey = "FMainTab";
                     this.View.ShowForm(parameter);
