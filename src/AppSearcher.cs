@@ -93,7 +93,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                             // app image.
                             if (string.IsNullOrWhiteSpace(icon) || StringUtils.EqualsIgnoreCase(icon, "arrowy.gif"))
                             {
-                                icon = string.Format("../images/nlp/app.png");
+                                icon = "../images/nlp/app.png";
                             }
                             rate.Add("id", item["fid"]);
                             rate.Add("fnumber", item["fnumber"]);

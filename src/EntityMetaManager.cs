@@ -179,8 +179,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
         public FormMetadata GetFormMetaData(Context ctx, string billFormId)
         {
-            var bill = FormMetaDataCache.GetCachedFormMetaData(ctx, billFormId);
-            return bill;
+            return FormMetaDataCache.GetCachedFormMetaData(ctx, billFormId);
         }
         public FormMetadata GetCachedFormMetaData(Context ctx, string strFormId)
         {

@@ -58,11 +58,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
                 // 判断是否允许起用语义搜索
                 // 判断是否包含单据类型
-                var alllowSemanticSearchType = availableSearchTypes.FirstOrDefault(p => p.Id.EqualsIgnoreCase(searchRequest.Type));
-                if (alllowSemanticSearchType == null) return;
+                var allowSemanticSearchType = availableSearchTypes.FirstOrDefault(p => p.Id.EqualsIgnoreCase(searchRequest.Type));
+                if (allowSemanticSearchType == null) return;
                 // BillFormId is taken from the current type's Id before Type is overwritten on the
                 // next line. Swapping the two lines would lose the current type.
-                searchRequest.BillFormId = alllowSemanticSearchType.Id;
+                searchRequest.BillFormId = allowSemanticSearchType.Id;
                 searchRequest.Type = lastSearchType; // 将搜索类型定位为最后一次搜索类型
                 searchRequest.NluText = searchRequest.Text;
             }
@@ -209,8 +209,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             var searchAction = new SearchAction();
             searchAction.Key = SearchActionEnum.OpenSemanticSearch.ToString();
-            var args = SearchAction.createArgs(billFormId, text, filters);
-            searchAction.Args = args;
+            searchAction.Args = SearchAction.createArgs(billFormId, text, filters);
             return searchAction;
         }
 
@@ -335,11 +334,11 @@ namespace Kingdee.BOS.FullTextSearch.Core
             result.Count = content.Count;
             result.Name = SearchTypeEnumDesc.GetDesc(SearchTypeEnum.SocialCommunity);
             result.Type = SearchTypeEnum.SocialCommunity.ToString();
-            var action2 = new SearchAction();
-            action2.Key = SearchActionEnum.OpenHelpAllResult.ToString();
-            result.Action = new Object[] { action2 };
+            var allResultAction = new SearchAction();
+            allResultAction.Key = SearchActionEnum.OpenHelpAllResult.ToString();
+            result.Action = new Object[] { allResultAction };
             // 将原始数据传过去
-            action2.Args = SearchAction.createArgs(result.DeepClone());
+            allResultAction.Args = SearchAction.createArgs(result.DeepClone());
             return result;
         }
 
@@ -398,7 +397,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
         {
             var result = new SearchResultItem();
 
-            var formMetaData = Kingdee.BOS.ServiceHelper.FormMetaDataCache.GetCachedFormMetaData(formView.Context, formId) as FormMetadata;
+            var formMetaData = FormMetaDataCache.GetCachedFormMetaData(formView.Context, formId);
             // Every index hit must carry a "pkid" entry. A missing key throws.
             var pkList = esDataList.Select(a => a["pkid"].ToString()).ToList();
 
@@ -470,9 +469,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             get
             {
                 // 搜索类型的key前缀
-                var prefix = "portal.so.type.last";
-
-                return prefix;
+                return "portal.so.type.last";
             }
         }
 

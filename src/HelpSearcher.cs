@@ -139,16 +139,16 @@ namespace Kingdee.BOS.FullTextSearch.Core
                         content = Regex.Replace(content, "<.*?>", "");
                     }
 
-                    var node2 = new Dictionary<string, string>();
-                    node2["title"] = title;
-                    node2["desc"] = content;
-                    node2["url"] = url;
-                    node2["updateTime"] = updatetime;
+                    var helpItem = new Dictionary<string, string>();
+                    helpItem["title"] = title;
+                    helpItem["desc"] = content;
+                    helpItem["url"] = url;
+                    helpItem["updateTime"] = updatetime;
                     // Missing view counts default to "0", which parseViewCount reads as 0.
-                    node2["viewCount"] = node.GetValue<String>("views", "0");
-                    node2["helpType"] = ConvertHelpType(type);
+                    helpItem["viewCount"] = node.GetValue<String>("views", "0");
+                    helpItem["helpType"] = ConvertHelpType(type);
 
-                    dics.Add(node2);
+                    dics.Add(helpItem);
                 }
                 return dics;
             }

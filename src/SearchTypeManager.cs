@@ -101,9 +101,9 @@ namespace Kingdee.BOS.FullTextSearch.Core
         /// </summary>
         public bool isCanUse(List<SearchType> availableSearchTypes, String type)
         {
-            foreach (SearchType temp in availableSearchTypes)
+            foreach (SearchType searchType in availableSearchTypes)
             {
-                if (type.Equals(temp.Id, StringComparison.OrdinalIgnoreCase))
+                if (type.Equals(searchType.Id, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

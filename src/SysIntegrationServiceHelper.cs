@@ -66,7 +66,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 productId = "1";
             }
             string urlStr = new StringBuilder(KDConfiguration.Current.KnowLedgeUrl.TrimEnd('/')).Append("/product/").Append(productId).Append("/search").ToString();
-            string url = null;
+            string response = null;
             Dictionary<string, string> queryParams = new Dictionary<string, string>();
             // The uid parameter is sent only when a passport id is present.
             if (!string.IsNullOrWhiteSpace(ctx.KDPassportId))
@@ -107,7 +107,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
 
                 urlStr = urlStr + "?" + parameters.ToString().TrimStart('&');
                 // Uses a 30000 ms timeout.
-                url = RequestUtility.HttpGet(urlStr, 30000);
+                response = RequestUtility.HttpGet(urlStr, 30000);
             }
             catch (Exception e)
             {
@@ -121,7 +121,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
             }
             // An empty or whitespace response is also reported as errcode "1", with a localized
             // message.
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(url))
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(response))
             {
                 
                 JSONObject errorObj = new JSONObject();
@@ -131,7 +131,7 @@ namespace Kingdee.BOS.FullTextSearch.Core
                 return errorObj.ToJSONString();
             }
 
-            return url;
+            return response;
         }
 
         #endregion
